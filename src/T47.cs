@@ -1486,10 +1486,9 @@ namespace Pritatro.FleetManagement.Utils
                     this.BatteryData.CTS = potentialCapacityDecrypted;
                     this.BatteryData.PotentialCapacity = (int)(1000 * (potentialCapacityDecrypted) / (2048f * this.BatteryData.m_SenseResistor));
 
-                    // Only one byte is read for the top-off capacity, but it is decrypted with
-                    // size 2.
+                    // The top-off capacity is one byte, decrypted with size 1 like the two above.
                     ushort topOffCapacity = bytes.GetByte(reconditioningBlockStartPos + 9);
-                    ushort topOffCapacityDec = Encrypt.DecryptData(topOffCapacity, 2, _serialNumber_Bytes);
+                    ushort topOffCapacityDec = Encrypt.DecryptData(topOffCapacity, 1, _serialNumber_Bytes);
                     this.BatteryData.TopOffCapacity = (int)(1000 * (topOffCapacityDec) / (2048f * this.BatteryData.m_SenseResistor));
                 }
                 else
@@ -1592,8 +1591,7 @@ namespace Pritatro.FleetManagement.Utils
         }
 
         /// <summary>
-        /// A bad checksum here is reported as unsupported, the same as a missing block, and no
-        /// error is raised.
+        /// A bad checksum here lists the fields as invalid, but no error is raised.
         /// </summary>
         private void AnalyseEndofServiceBlock(int endOfServiceLifeBlockStartPos, BytesBuilder bytes)
         {
@@ -1609,13 +1607,13 @@ namespace Pritatro.FleetManagement.Utils
             }
             else if(!BlockValid(endOfServiceLifeBlockStartPos))
             {
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.EOSChargeCycles);
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.EOSApproxCycles);
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.EOSNumReconds);
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.EOSNumInsertions);
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.EOSNumTrickleCycles);
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.DayOfEndOfService);
-                this.BatteryData.NonSupportedFieldItems.Add(this.BatteryData.EOSPercentage);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.EOSChargeCycles);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.EOSApproxCycles);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.EOSNumReconds);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.EOSNumInsertions);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.EOSNumTrickleCycles);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.DayOfEndOfService);
+                this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.EOSPercentage);
             }
             else
             {
