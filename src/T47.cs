@@ -344,8 +344,9 @@ namespace Pritatro.FleetManagement.Utils
                 
             }//end StaticOnly
 
-            //ds2438
+            //ds2438, carried only by the reports with a dynamic area
 
+            if (DataType == OTAConstant.TaskType.StaticDynamic || DataType == OTAConstant.TaskType.DynamicOnly)
             try
             {
                 // Sense resistance is stored as a raw count divided by 100000, so a count of 2000
@@ -481,9 +482,9 @@ namespace Pritatro.FleetManagement.Utils
 
 
                 this.BatteryData.Voltage = (float)(bytes.GetInt16(offsetDy + 28,true) / 100f);
-                // The high byte is whole degrees and the low byte is 1/256 fractions. Unlike
-                // AnalyseDs2438Block, this path does not sign-extend the high byte.
-                this.BatteryData.Temperature = (float)(bytes.GetByte(offsetDy + 30 + 1) + bytes.GetByte(offsetDy + 30) / 256f);
+                // The high byte is whole degrees in two's complement, as in AnalyseDs2438Block, and
+                // the low byte is 1/256 fractions.
+                this.BatteryData.Temperature = (float)((sbyte)bytes.GetByte(offsetDy + 30 + 1) + bytes.GetByte(offsetDy + 30) / 256f);
                 int totalChargeCount = 0;
                 int n = 0;
                 for (int i = 0; i < 10; i++)
