@@ -108,6 +108,7 @@ namespace Pritatro.FleetManagement.Utils
             // The flag is cleared here because the table was just rewritten.
             IsVectorTableError = false;
             T47Class.ToBatteryData();
+            IsStatusBlockError = T47Class.BatteryData.IsStatusBlockError;
             CheckETMErrorStatus();
             CheckAccumulator();
             CheckBatteryTemperature();
@@ -120,6 +121,7 @@ namespace Pritatro.FleetManagement.Utils
             // The data is parsed even with a broken table. Everything is then marked in error and
             // no further checks run.
             T47Class.ToBatteryData();
+            IsStatusBlockError = T47Class.BatteryData.IsStatusBlockError;
             if (IsVectorTableError )
             {
                 string temp = "VectorTableError#";
@@ -399,7 +401,6 @@ namespace Pritatro.FleetManagement.Utils
                 // string.
                 if (blFileOK)
                 {
-                    int l = 0;
                     if (T47Class.BatteryBytes.GetByte(i + 1) == 0)
                     {
                         foreach (string k in a)
@@ -413,7 +414,8 @@ namespace Pritatro.FleetManagement.Utils
 
                             s1[j + 1] = Convert.ToByte(0x22);
 
-                            if (a[l].Length == j && a[l] == Encoding.Default.GetString(s1))
+                            // Entry and kit text are compared without their revision letters.
+                            if (KitnConventer(k) == KitnConventer(Encoding.Default.GetString(s1, 1, (int)j)))
                             {
                                 T47Class.BatteryBytes.SetByte(i + 1, 1);
                                 break;
@@ -897,8 +899,8 @@ namespace Pritatro.FleetManagement.Utils
             if (!Utils.IsDateTimeEqualInitialValue(DateTime.Parse(batteryRow.DateOfManufacture)))
             {
                 // DateTime.Parse throws if either stored date is not parseable. The age is counted
-                // from the day of initial use.
-                batteryRow.AgeInDays = (int)DateTime.Now.Subtract(DateTime.Parse(batteryRow.DateOfInitialUse)).TotalDays;
+                // from the manufacture date.
+                batteryRow.AgeInDays = (int)DateTime.Now.Subtract(DateTime.Parse(batteryRow.DateOfManufacture)).TotalDays;
             }
 
             batteryRow.DaysSinceLastRead = 0;
