@@ -11,17 +11,10 @@ namespace Pritatro.FleetManagement.Utils.Tests
             return new T47DataCorrection { T47Class = new T47(image) };
         }
 
-        static byte[] Image(Action<ImageBuilder> change)
-        {
-            ImageBuilder builder = new ImageBuilder();
-            change(builder);
-            return builder.Build();
-        }
-
         /// <summary>An image whose ETM lags its manufacture date: 350 days against 400.</summary>
         static byte[] Lagging()
         {
-            return Image(b => b.Bytes.SetInt32(528, 350 * 86400));
+            return ImageBuilder.With(b => b.Bytes.SetInt32(528, 350 * 86400));
         }
 
         /// <summary>Leaves the block count at 73 and blanks the vector table behind it.</summary>
@@ -59,14 +52,14 @@ namespace Pritatro.FleetManagement.Utils.Tests
             Assert.False(correction.IsCCAError);
             Assert.True(correction.IsDCAError);
 
-            correction = Correction(Image(b => b.Bytes.SetByte(522, 50)));
+            correction = Correction(ImageBuilder.With(b => b.Bytes.SetByte(522, 50)));
             correction.Analyse();
             Assert.False(correction.IsCorrectionNeeded);
             Assert.False(correction.IsCalibrationNeeded);
             Assert.True(correction.IsTooHotToCharge);
             Assert.False(correction.IsTooColdToCharge);
 
-            correction = Correction(Image(b => b.Byte(74, 0, 2)));
+            correction = Correction(ImageBuilder.With(b => b.Byte(74, 0, 2)));
             correction.Analyse();
             Assert.True(correction.IsStatusBlockError);
             Assert.False(correction.T47Class.BatteryData.IsError);
@@ -91,7 +84,7 @@ namespace Pritatro.FleetManagement.Utils.Tests
             Assert.Equal("VectorTableError#", correction.T47Class.BatteryData.ErrorFieldList);
             Assert.Null(correction.T47Class.BatteryData.RecommendationId);
 
-            correction = Correction(Image(b => b.Word(80, 3, 0)));
+            correction = Correction(ImageBuilder.With(b => b.Word(80, 3, 0)));
             correction.AnalyseWithError();
             Assert.Equal("1", correction.T47Class.BatteryData.RecommendationId);
             Assert.Equal(0, correction.T47Class.BatteryData.EstimatedDaysUntilNextReconditioning);
@@ -186,7 +179,7 @@ namespace Pritatro.FleetManagement.Utils.Tests
             Assert.Equal(390, (int)data.DayOfLastCharge);
             Assert.Equal(395, (int)data.LastKnownDay);
 
-            byte[] future = Image(b => b.Word(70, 1, (DateTime.Today.AddDays(5) - new DateTime(1970, 1, 1)).Days));
+            byte[] future = ImageBuilder.With(b => b.Word(70, 1, (DateTime.Today.AddDays(5) - new DateTime(1970, 1, 1)).Days));
             correction = Correction(future);
             correction.T47Class.ToBatteryData();
 

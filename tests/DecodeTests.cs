@@ -7,9 +7,7 @@ namespace Pritatro.FleetManagement.Utils.Tests
     {
         static BatteryData Decode(Action<ImageBuilder> change)
         {
-            ImageBuilder builder = new ImageBuilder();
-            change(builder);
-            return new T47(builder.Build()).ToBatteryData();
+            return new T47(ImageBuilder.With(change)).ToBatteryData();
         }
 
         [Fact]

@@ -118,6 +118,14 @@ namespace Pritatro.FleetManagement.Utils.Tests
             this.Bytes.SetByte(9 + vector, 0xFF);
         }
 
+        /// <summary>A default image with one change.</summary>
+        public static byte[] With(Action<ImageBuilder> change)
+        {
+            ImageBuilder builder = new ImageBuilder();
+            change(builder);
+            return builder.Build();
+        }
+
         public byte[] Build()
         {
             for (int vector = 66; vector <= 102; vector += 2)
