@@ -990,9 +990,10 @@ namespace Pritatro.FleetManagement.Utils
                 this.BatteryData.Offset = (float)bytes.GetInt16(this._ds2438StartPos + 13);
                 this.BatteryData.ICA_MAH = (int)(1000 * bytes.GetByte(this._ds2438StartPos + 12) / (2048f * this.BatteryData.m_SenseResistor));
                 this.BatteryData.CapacityMAH = this.BatteryData.ICA_MAH;
-                this.BatteryData.CCA = (float)bytes.GetInt16(this._ds2438StartPos + 60);
-                this.BatteryData.DCA = (float)bytes.GetInt16(this._ds2438StartPos + 62);
-                // CCA and DCA are scaled by 1000 into the TotalCapacity fields.
+                // CCA and DCA are raw / (64 * Rsense), as the non-smart block's last known counts,
+                // and are then scaled by 1000 into the TotalCapacity fields.
+                this.BatteryData.CCA = (float)(bytes.GetInt16(this._ds2438StartPos + 60) / (64f * this.BatteryData.m_SenseResistor));
+                this.BatteryData.DCA = (float)(bytes.GetInt16(this._ds2438StartPos + 62) / (64f * this.BatteryData.m_SenseResistor));
                 this.BatteryData.TotalCapacityAdded = (int)(this.BatteryData.CCA * 1000);
                 this.BatteryData.TotalCapacityRemoved = (int)(this.BatteryData.DCA * 1000);
                 this.BatteryData.CONF = (int)bytes.GetByte(this._ds2438StartPos);

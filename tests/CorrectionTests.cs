@@ -49,8 +49,6 @@ namespace Pritatro.FleetManagement.Utils.Tests
             Assert.True(correction.IsETMError);
             Assert.True(correction.IsCorrectionNeeded);
             Assert.True(correction.IsCalibrationNeeded);
-            Assert.False(correction.IsCCAError);
-            Assert.True(correction.IsDCAError);
 
             correction = Correction(ImageBuilder.With(b => b.Bytes.SetByte(522, 50)));
             correction.Analyse();
@@ -63,6 +61,22 @@ namespace Pritatro.FleetManagement.Utils.Tests
             correction.Analyse();
             Assert.True(correction.IsStatusBlockError);
             Assert.False(correction.T47Class.BatteryData.IsError);
+        }
+
+        [Fact]
+        public void AnalyseComparesTheAccumulatorsInTheSameUnits()
+        {
+            // A 0.025 ohm sense resistor; the page holds block 90's raw CCA 128 and DCA 50 against 0.
+            T47DataCorrection correction = Correction(ImageBuilder.With(b =>
+            {
+                b.Bytes.SetInt32(528, 350 * 86400);
+                b.Bytes.SetInt16(576, 2500);
+            }));
+            correction.Analyse();
+
+            Assert.True(correction.IsETMError);
+            Assert.False(correction.IsCCAError);
+            Assert.True(correction.IsDCAError);
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace Pritatro.FleetManagement.Utils.Tests
 
             // DS2438 page: 25.5 degrees, 7.5 V, 400 days of ETM, ICA 100 with a 0.02 ohm sense
             // resistor, last known day 395, the encrypted manufacture date at 578 as the chip keeps
-            // it, and CCA 100, DCA 50.
+            // it, and CCA 128, DCA 50 as raw counts.
             this.Bytes.SetByte(521, 0x80);
             this.Bytes.SetByte(522, 25);
             this.Bytes.SetInt16(523, 750);
@@ -85,7 +85,7 @@ namespace Pritatro.FleetManagement.Utils.Tests
             this.Bytes.SetByte(578, this.Bytes.GetByte(this.Block(70) + 2));
             this.Bytes.SetByte(579, this.Bytes.GetByte(this.Block(70) + 1));
             this.Bytes.SetInt16(576, 2000);
-            this.Bytes.SetInt16(580, 100);
+            this.Bytes.SetInt16(580, 128);
             this.Bytes.SetInt16(582, 50);
         }
 
