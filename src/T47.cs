@@ -567,18 +567,21 @@ namespace Pritatro.FleetManagement.Utils
                     this.BatteryData.UnsupportedFieldList += "DateOfInitialUse#";
                 }
 
-                // Age is counted from ManufactureDate to the PC clock. Years use 365.2422 days,
-                // the remainder is taken modulo 365, months use 30.43685 days, and what is left is
-                // taken modulo 30. For example, 800 days gives 2 years, 70 days left, 2 months and
-                // 10 days.
-                TimeSpan _batteryAge = DateTime.Now - this.BatteryData.ManufactureDate;
-                int _T47batteryAge = (int)_batteryAge.TotalDays;
-                this.BatteryData.BatteryAgeTotalDaysPC = _T47batteryAge;
-                this.BatteryData.BatteryAgeYears = (uint)(_T47batteryAge / 365.2422f);
-                _T47batteryAge = (int)(_T47batteryAge % 365);
-                this.BatteryData.BatteryAgeMonths = (uint)(_T47batteryAge / 30.43685f);
-                _T47batteryAge = (int)(_T47batteryAge % 30);
-                this.BatteryData.BatteryAgeDays = (uint)_T47batteryAge;
+                // Age is counted from ManufactureDate to the PC clock, only when the report gave
+                // a date. Years use 365.2422 days, the remainder is taken modulo 365, months use
+                // 30.43685 days, and what is left is taken modulo 30. For example, 800 days gives
+                // 2 years, 70 days left, 2 months and 10 days.
+                if (!Utils.IsDateTimeEqualInitialValue(this.BatteryData.ManufactureDate))
+                {
+                    TimeSpan _batteryAge = DateTime.Now - this.BatteryData.ManufactureDate;
+                    int _T47batteryAge = (int)_batteryAge.TotalDays;
+                    this.BatteryData.BatteryAgeTotalDaysPC = _T47batteryAge;
+                    this.BatteryData.BatteryAgeYears = (uint)(_T47batteryAge / 365.2422f);
+                    _T47batteryAge = (int)(_T47batteryAge % 365);
+                    this.BatteryData.BatteryAgeMonths = (uint)(_T47batteryAge / 30.43685f);
+                    _T47batteryAge = (int)(_T47batteryAge % 30);
+                    this.BatteryData.BatteryAgeDays = (uint)_T47batteryAge;
+                }
 
                 this.BatteryData.DaysSinceLastCalibration = 0;
                 // A reconditioning day of 0 means never reconditioned, so the field is marked

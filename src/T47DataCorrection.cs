@@ -216,8 +216,8 @@ namespace Pritatro.FleetManagement.Utils
             }
             if (IsETMError)
             {
-                IsETMError = CorrectETM();
-                bRet = IsETMError;
+                bRet = CorrectETM();
+                IsETMError = !bRet;
             }
             // Accumulators are corrected only after the ETM step reported success.
             if (bRet && (IsCCAError || IsDCAError))
@@ -486,9 +486,9 @@ namespace Pritatro.FleetManagement.Utils
             UInt16 decodeAdd;
 
             // The scan starts at 65 + 19*2 + 1 + 8 = 112, just past the 19 two-byte table entries
-            // written from 74, and runs up to 0x200 (512).
+            // written from 74, and runs up to 0x200 (512) or until 19 headers are found.
             decodeAdd = (UInt16)(65 + nbBlocks * 2 + 1 + 8);
-            while (decodeAdd < 0x200)
+            while (decodeAdd < 0x200 && bl1 < nbBlocks)
             {
                 // Only a byte from 3 to 32 is taken as a block header giving the block's length.
                 // Any other byte is skipped one at a time until a plausible header turns up.

@@ -28,6 +28,8 @@ namespace Pritatro.FleetManagement.Utils.Tests
         public void AnalyseRebuildsABrokenTableThenDecodes()
         {
             byte[] good = new ImageBuilder().Build();
+            // A stray byte that looks like a block header, in the unused memory past the 19 blocks.
+            good[400] = 5;
             T47DataCorrection correction = Correction(BreakTable((byte[])good.Clone()));
 
             Assert.True(correction.Analyse());
@@ -112,6 +114,7 @@ namespace Pritatro.FleetManagement.Utils.Tests
             T47 t = correction.T47Class;
 
             Assert.True(correction.Correct());
+            Assert.False(correction.IsCorrectionNeeded);
 
             double seconds = (DateTime.Now - ImageBuilder.Made).TotalSeconds;
             Assert.InRange(t.BatteryBytes.GetInt32(528), seconds - 60, seconds);

@@ -91,6 +91,8 @@ namespace Pritatro.FleetManagement.Utils.Tests
             Assert.False(data.IsError, data.ErrorFieldList);
             Assert.Equal(2441, (int)data.ICA_MAH);
             Assert.Equal(20, (int)data.DaysSinceLastCalibration);
+            // No manufacture date, so no age is counted.
+            Assert.Equal(0, (int)data.BatteryAgeTotalDaysPC);
 
             Assert.True(new T47(Report(113, 10, 31)).ToBatteryData(OTAConstant.TaskType.StaticDynamic).IsError);
         }
