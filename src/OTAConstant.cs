@@ -19,12 +19,12 @@ namespace Pritatro.FleetManagement.Utils
         }
 
         /// <summary>
-        /// Velue is the dynamic area behind the static one, Dynamic the one right after the
-        /// serial number.
+        /// StaticDynamic is the dynamic area behind the static one, Dynamic the one right after
+        /// the serial number.
         /// </summary>
         public enum DynamicOffsetEnum
         {
-            Velue = 31,
+            StaticDynamic = 31,
             Dynamic = 10
         }
 

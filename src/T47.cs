@@ -146,7 +146,7 @@ namespace Pritatro.FleetManagement.Utils
             AnalyseChargeAddedBlock(chargeAddedHistogramBlockStartPos, bytes);
             AnalyseChargeRemainingBlock(chargeRemainingHistogramBlockStartPos, bytes);
             AnalyseEndofServiceBlock(endOfServiceLifeBlockStartPos, bytes);
-            AnalyseNonSmartCycleseBlock(nonSmartCyclesBlockStartPos, bytes);
+            AnalyseNonSmartCyclesBlock(nonSmartCyclesBlockStartPos, bytes);
             AnalyseErrorTrackingBlock(errorTrackingBlockStartPos, bytes);
             AnalyseDischargeCharBlock(dischargeCharacterizationBlockStartPos, bytes);
             AnalyzeKitNumberCharBlock(kitNumberBlockStartPos, bytes);
@@ -266,7 +266,7 @@ namespace Pritatro.FleetManagement.Utils
                     return this.BatteryData;
                 }
                 offset = (int)OTAConstant.StaticOffsetEnum.Static;
-                offsetDy = (int)OTAConstant.DynamicOffsetEnum.Velue;
+                offsetDy = (int)OTAConstant.DynamicOffsetEnum.StaticDynamic;
             }
             else if (DataType == OTAConstant.TaskType.StaticOnly)
             {
@@ -333,8 +333,8 @@ namespace Pritatro.FleetManagement.Utils
                     // The low limit comes from offset 20 and the high limit from offset 19. This
                     // is the reverse of the byte order in AnalysePage0, where the low limit is at
                     // 6 and the high at 7.
-                    this.BatteryData.ChargerLowTemperature = (float)CountsToCelcius(bytes.GetByte(offset + 20));
-                    this.BatteryData.ChargerHighTemperature = (float)CountsToCelcius(bytes.GetByte(offset + 19));
+                    this.BatteryData.ChargerLowTemperature = (float)CountsToCelsius(bytes.GetByte(offset + 20));
+                    this.BatteryData.ChargerHighTemperature = (float)CountsToCelsius(bytes.GetByte(offset + 19));
                 }
                 catch
                 {
@@ -667,11 +667,11 @@ namespace Pritatro.FleetManagement.Utils
         }
 
 
-        bool IsExistInEventList(T47EventArgs argus)
+        bool IsExistInEventList(T47EventArgs args)
         {
             foreach (T47EventArgs item in WrittingDataEventArgsCollection)
             {
-                if (item.Equals(argus))  return true;
+                if (item.Equals(args))  return true;
             }
             return false;
         }
@@ -849,7 +849,7 @@ namespace Pritatro.FleetManagement.Utils
         /// </summary>
         /// <param name="Counts">ADC value</param>
         /// <returns></returns>
-        private float CountsToCelcius(UInt16 Counts)
+        private float CountsToCelsius(UInt16 Counts)
         {
             int[,] T47ADCLookupTable =
             {
@@ -901,21 +901,17 @@ namespace Pritatro.FleetManagement.Utils
         int calculateSelfDischarge()
         {
             int minPerDay = 24 * 60; //24 hours per day
-            int minPerHour = 60;     // 60 minutes per hour
             int secPerMin = 60;      // 60 seconds per minutes
-            int secPerHour = secPerMin * minPerHour; //3600 seconds per hour
-            int secPerDay = secPerHour * 24; //86400 seconds per day
 
             int BatteryAgeinMin = 0;
 
             
            
             // When the last charge happened on the last known day, the finer TotalLastKnownSec is
-            // used. It is divided by 60 here (named minPerHour, but equal to seconds per minute)
-            // to get minutes. Otherwise only the whole charge day is used.
+            // used, in minutes. Otherwise only the whole charge day is used.
             if (this.BatteryData.DayOfLastCharge.value == this.BatteryData.LastKnownDay.value)
             {
-                BatteryAgeinMin = (int)this.BatteryData.TotalLastKnownSec / minPerHour;
+                BatteryAgeinMin = (int)this.BatteryData.TotalLastKnownSec / secPerMin;
             }
             else
             {
@@ -1070,8 +1066,8 @@ namespace Pritatro.FleetManagement.Utils
             }
             else if (page0_checksum == 0)
             {
-                this.BatteryData.ChargerLowTemperature = (float)CountsToCelcius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp));
-                this.BatteryData.ChargerHighTemperature = (float)CountsToCelcius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp1));
+                this.BatteryData.ChargerLowTemperature = (float)CountsToCelsius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp));
+                this.BatteryData.ChargerHighTemperature = (float)CountsToCelsius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp1));
                 // The rating is in units of 25 mAh, as in the OTA path.
                 this.BatteryData.RatedCapacity = 25 * bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_rated_capacity);
             }
@@ -1243,19 +1239,19 @@ namespace Pritatro.FleetManagement.Utils
             }
             else
             {
-                byte batterSatusBlockSize = bytes.GetByte(batteryStatusBlockStartPos);
-                if (batterSatusBlockSize != 3)
+                byte batteryStatusBlockSize = bytes.GetByte(batteryStatusBlockStartPos);
+                if (batteryStatusBlockSize != 3)
                 {
                     this.BatteryData.IsStatusBlockError = true;
                 }
 
-                if (batterSatusBlockSize > 3)
+                if (batteryStatusBlockSize > 3)
                 {
                     this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.Chemistry);
                     this.BatteryData.ErrorFieldList += "CHEM#";
                     this.BatteryData.IsError = true;
                 }
-                if (batterSatusBlockSize > 15)
+                if (batteryStatusBlockSize > 15)
                 {
                     this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.ManufactureDate);
                     this.BatteryData.NonValidFieldsItems.Add(this.BatteryData.DateOfFirstUse);
@@ -1450,8 +1446,8 @@ namespace Pritatro.FleetManagement.Utils
             {
                 ushort calibrationCycles = bytes.GetUInt16(reconditioningBlockStartPos + 1, false);
                 this.BatteryData.CalibrationCycles = (int)(Encrypt.DecryptData(calibrationCycles, 2, _serialNumber_Bytes));
-                ushort dayOfLastReconditionng = bytes.GetUInt16(reconditioningBlockStartPos + 3, false);
-                this.BatteryData.DayOfLastReconditioning = (int)(Encrypt.DecryptData(dayOfLastReconditionng, 2, _serialNumber_Bytes));
+                ushort dayOfLastReconditioning = bytes.GetUInt16(reconditioningBlockStartPos + 3, false);
+                this.BatteryData.DayOfLastReconditioning = (int)(Encrypt.DecryptData(dayOfLastReconditioning, 2, _serialNumber_Bytes));
                 this.BatteryData.DaysSinceLastCalibration = 0;
                 if ((int)this.BatteryData.DayOfLastReconditioning != 0)
                 {
@@ -1486,8 +1482,8 @@ namespace Pritatro.FleetManagement.Utils
                     ushort capacityAtFirstUsageDecrypted = Encrypt.DecryptData(capacityAtFirstUsage, 1, _serialNumber_Bytes);
                     this.BatteryData.CapacityAtFirstUsage = (int)(1000 * capacityAtFirstUsageDecrypted / (2048f * this.BatteryData.m_SenseResistor));
 
-                    ushort potentailCapacity = bytes.GetByte(reconditioningBlockStartPos + 6);
-                    ushort potentialCapacityDecrypted = Encrypt.DecryptData(potentailCapacity, 1, _serialNumber_Bytes);
+                    ushort potentialCapacity = bytes.GetByte(reconditioningBlockStartPos + 6);
+                    ushort potentialCapacityDecrypted = Encrypt.DecryptData(potentialCapacity, 1, _serialNumber_Bytes);
                     this.BatteryData.CTS = potentialCapacityDecrypted;
                     this.BatteryData.PotentialCapacity = (int)(1000 * (potentialCapacityDecrypted) / (2048f * this.BatteryData.m_SenseResistor));
 
@@ -1635,7 +1631,7 @@ namespace Pritatro.FleetManagement.Utils
 
         
 
-        private void AnalyseNonSmartCycleseBlock(int nonSmartCyclesBlockStartPos, BytesBuilder bytes)
+        private void AnalyseNonSmartCyclesBlock(int nonSmartCyclesBlockStartPos, BytesBuilder bytes)
         {
             if (nonSmartCyclesBlockStartPos == ushort.MaxValue)
             {

@@ -165,7 +165,7 @@ namespace Pritatro.FleetManagement.Utils
                     T47Class.BatteryData.EstimatedDaysUntilNextReconditioning = calculateDaysUntilNextCalibration();
                 }
                 if (!T47Class.BatteryData.IsError)
-                    calculateRecomandations();
+                    calculateRecommendations();
             }
         }
         public void AnalyseOTA(OTAConstant.TaskType Datatype)
@@ -204,7 +204,7 @@ namespace Pritatro.FleetManagement.Utils
                 T47Class.BatteryData.EstimatedDaysUntilNextReconditioning = calculateDaysUntilNextCalibration();
             }
             if (!T47Class.BatteryData.IsError)
-                calculateRecomandations();
+                calculateRecommendations();
         }
         public bool Correct()
         {
@@ -371,9 +371,9 @@ namespace Pritatro.FleetManagement.Utils
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "AgencyKits.dat"))
                 {
                     FileStream fs = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "AgencyKits.dat", FileMode.Open);
-                    StreamReader sw = new StreamReader(fs);
+                    StreamReader sr = new StreamReader(fs);
 
-                    string str = sw.ReadToEnd();
+                    string str = sr.ReadToEnd();
                     fs.Close();
                     s = Encrypt.DecryptDES(str);
                     if (s != string.Empty)
@@ -415,7 +415,7 @@ namespace Pritatro.FleetManagement.Utils
                             s1[j + 1] = Convert.ToByte(0x22);
 
                             // Entry and kit text are compared without their revision letters.
-                            if (KitnConventer(k) == KitnConventer(Encoding.Default.GetString(s1, 1, (int)j)))
+                            if (KitNumberConverter(k) == KitNumberConverter(Encoding.Default.GetString(s1, 1, (int)j)))
                             {
                                 T47Class.BatteryBytes.SetByte(i + 1, 1);
                                 break;
@@ -471,7 +471,7 @@ namespace Pritatro.FleetManagement.Utils
     11
                                        };
 
-            bool bSucess = true;
+            bool bSuccess = true;
             byte bl1 = 0;
             byte i;
             byte[] BlObtainedBytes = new byte[nbBlocks];
@@ -531,14 +531,14 @@ namespace Pritatro.FleetManagement.Utils
             {
                 bl1--;
                 i = 0;
-                bool blocMatch = false;
-                while (!blocMatch && i < nbBlocks)
+                bool blockMatch = false;
+                while (!blockMatch && i < nbBlocks)
                 {
                     if (BlObtainedAddClear[i] == 0xFFFF)
                     {
                         if (blockCode[i] == BlObtainedBytes[bl1])
                         {
-                            blocMatch = true;
+                            blockMatch = true;
                         }
                         else if (i == 15 && BlObtainedBytes[bl1] >= 10
                              && (T47Class.BatteryBytes.GetByte(BlObtainedAdd[bl1] + 1 + 8) == 0x4e
@@ -546,7 +546,7 @@ namespace Pritatro.FleetManagement.Utils
                              || T47Class.BatteryBytes.GetByte(BlObtainedAdd[bl1] + 1 + 8) == 0x50))
                         {
                             //this must be the case with kit numbers with less than 7 characters
-                            blocMatch = true;
+                            blockMatch = true;
                         }
                         else
                         {
@@ -558,16 +558,16 @@ namespace Pritatro.FleetManagement.Utils
                         i++;
                     }
                 }
-                if (blocMatch)
+                if (blockMatch)
                 {
                     BlObtainedAddClear[i] = BlObtainedAdd[bl1];
                 }
                 else if (BlObtainedBytes[bl1] > 0)
                 {
-                    bSucess = false;
+                    bSuccess = false;
                 }
-                // The loop stops at the first block that cannot be placed, leaving bSucess false.
-                bl2 = bSucess && (bl1 > 0);
+                // The loop stops at the first block that cannot be placed, leaving bSuccess false.
+                bl2 = bSuccess && (bl1 > 0);
             } while (bl2);
             // The split blocks must be rebuilt before the validity pass below checks them.
             if (blFixedOver)
@@ -579,15 +579,15 @@ namespace Pritatro.FleetManagement.Utils
             i = 0;
             // Slot 4 is left out of the validity check. Slots still at 0xFFFF were not found and
             // are not checked either.
-            for (; bSucess && (i < nbBlocks); i++)
+            for (; bSuccess && (i < nbBlocks); i++)
             {
                 if (i != 4
                     && BlObtainedAddClear[i] != 0xFFFF)
                 {
-                    bSucess = T47Class.BlockValid(BlObtainedAddClear[i] + 8);
+                    bSuccess = T47Class.BlockValid(BlObtainedAddClear[i] + 8);
                 }
             }
-            if (bSucess)
+            if (bSuccess)
             {
                 // The table is written big-endian, two bytes per slot, from 74. Nineteen slots
                 // fill 74 to 111, and 0xFFFF stays as the marker for a block that was not found.
@@ -601,14 +601,14 @@ namespace Pritatro.FleetManagement.Utils
                 }
             }
 
-            if (bSucess)
+            if (bSuccess)
             {
                 // The recorded range starts at 73 and spans GetByte(73) * 2 + 1 bytes.
                 T47Class.AddT47EventArgs(BATTERY_MEMORY_DEVICE.DS2433, 65, 73, T47Class.BatteryBytes.GetByte(73) * 2 + 1);
                 if (blFixedOver)
                     T47Class.AddT47EventArgs(BATTERY_MEMORY_DEVICE.DS2433, 501, 509, 11);
             }
-            return bSucess;
+            return bSuccess;
         }
 
         public bool CorrectETM()
@@ -986,7 +986,7 @@ namespace Pritatro.FleetManagement.Utils
             return (int)Math.Min(estimatedDaysUntilNextReconditioning, minDays);
 
         }
-        private void calculateRecomandations()
+        private void calculateRecommendations()
         {
             if (T47Class.BatteryData == null)
                 return;
@@ -1009,7 +1009,7 @@ namespace Pritatro.FleetManagement.Utils
         /// Cuts everything after the last digit, so "AB12C" becomes "AB12". If there is no digit,
         /// or the only one is at index 0, the text is returned unchanged.
         /// </summary>
-        private string KitnConventer(string kitnumber)
+        private string KitNumberConverter(string kitnumber)
         {
             int len = 0;
             if (kitnumber.Length > 0)
