@@ -161,7 +161,7 @@ namespace Pritatro.FleetManagement.Utils
 
             // A missing kit-number vector marks the battery as the standard type. In that case the
             // self-discharge correction is skipped and CapacityMAH stays at the raw ICA value.
-            if (kitNumberBlockStartPos == 65535)
+            if (kitNumberBlockStartPos == ushort.MaxValue)
             {
                 isT47A = true;
             }
@@ -290,7 +290,7 @@ namespace Pritatro.FleetManagement.Utils
             //serial number
             this.BatteryData.OriginalSerialNumber = "00" + this.GetSerialNumberOTA(bytes, 4) + "00";
 
-            if ((int)DataType == (int)OTAConstant.TaskType.StaticDynamic || DataType == OTAConstant.TaskType.StaticOnly)
+            if (DataType == OTAConstant.TaskType.StaticDynamic || DataType == OTAConstant.TaskType.StaticOnly)
             {
                 try
                 {
@@ -314,7 +314,7 @@ namespace Pritatro.FleetManagement.Utils
                     // the minor printed as two digits. 0x12 becomes "1.02" and 0x1A becomes
                     // "1.10". InvariantCulture keeps the '.' parse independent of the machine
                     // locale.
-                    this.BatteryData.SoftwareVersion = (float)(float.Parse(string.Format("{0}.{1:D2}", (int)(bytes.GetByte(offset + 14) >> 4), bytes.GetByte(offset + 14) & 0x0F), CultureInfo.InvariantCulture));
+                    this.BatteryData.SoftwareVersion = float.Parse(string.Format("{0}.{1:D2}", (int)(bytes.GetByte(offset + 14) >> 4), bytes.GetByte(offset + 14) & 0x0F), CultureInfo.InvariantCulture);
 
                     ushort manufactureDate = (ushort)bytes.GetInt16(offset + 15,true);
                     this.BatteryData.ManufactureDate = Pritatro.FleetManagement.Utils.Encrypt.DecryptDate(manufactureDate, _serialNumber_Bytes);
@@ -333,8 +333,8 @@ namespace Pritatro.FleetManagement.Utils
                     // The low limit comes from offset 20 and the high limit from offset 19. This
                     // is the reverse of the byte order in AnalysePage0, where the low limit is at
                     // 6 and the high at 7.
-                    this.BatteryData.ChargerLowTemperature = (float)CountsToCelsius(bytes.GetByte(offset + 20));
-                    this.BatteryData.ChargerHighTemperature = (float)CountsToCelsius(bytes.GetByte(offset + 19));
+                    this.BatteryData.ChargerLowTemperature = CountsToCelsius(bytes.GetByte(offset + 20));
+                    this.BatteryData.ChargerHighTemperature = CountsToCelsius(bytes.GetByte(offset + 19));
                 }
                 catch
                 {
@@ -700,7 +700,7 @@ namespace Pritatro.FleetManagement.Utils
             // only below the RESERVED_TI start, and the returned value is absolute in the buffer
             // because _ds2433StartPos (8) is added. Callers treat ushort.MaxValue as "block not
             // present", never as an address.
-            ushort val = (ushort)bytes.GetUInt16(this._ds2433StartPos + vectorStartAddress, false);
+            ushort val = bytes.GetUInt16(this._ds2433StartPos + vectorStartAddress, false);
 
             if (val < (ushort)T47Constant.MEMORY_MAP.RESERVED_TI.STARTADDR)
             {
@@ -730,7 +730,7 @@ namespace Pritatro.FleetManagement.Utils
         {
             if (BlockAddr == ushort.MaxValue) return false;
 
-            byte size = bytes.GetByte(BlockAddr); ;
+            byte size = bytes.GetByte(BlockAddr);
             if ((BlockAddr + size - this._ds2433StartPos > (int)T47Constant.MEMORY_MAP.RESERVED_TI.STARTADDR) || (size > 32)) //invalid block
             {
                 return false;
@@ -749,7 +749,7 @@ namespace Pritatro.FleetManagement.Utils
         }
 
         /// <summary>
-        /// This function will update Checksum参数
+        /// This function will update the checksum
         /// </summary>
         /// <param name="BlockAddr"></param>
         public void UpdateChecksum(int BlockAddr)
@@ -1066,8 +1066,8 @@ namespace Pritatro.FleetManagement.Utils
             }
             else if (page0_checksum == 0)
             {
-                this.BatteryData.ChargerLowTemperature = (float)CountsToCelsius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp));
-                this.BatteryData.ChargerHighTemperature = (float)CountsToCelsius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp1));
+                this.BatteryData.ChargerLowTemperature = CountsToCelsius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp));
+                this.BatteryData.ChargerHighTemperature = CountsToCelsius(bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_90min_temp1));
                 // The rating is in units of 25 mAh, as in the OTA path.
                 this.BatteryData.RatedCapacity = 25 * bytes.GetByte(this._ds2433StartPos + onewiresub_page1_start_pos_rated_capacity);
             }
@@ -1344,7 +1344,7 @@ namespace Pritatro.FleetManagement.Utils
                 // CheckChargerVersion then compares whatever value is already there.
                 if (bytes.GetByte(hostIdBlockStartPos + 2) != 0)
                 {
-                    this.BatteryData.SoftwareVersion = (float)(float.Parse(string.Format("{0}.{1:D2}", (int)(bytes.GetByte(hostIdBlockStartPos + 2) >> 4), bytes.GetByte(hostIdBlockStartPos + 2) & 0x0F), CultureInfo.InvariantCulture));
+                    this.BatteryData.SoftwareVersion = float.Parse(string.Format("{0}.{1:D2}", (int)(bytes.GetByte(hostIdBlockStartPos + 2) >> 4), bytes.GetByte(hostIdBlockStartPos + 2) & 0x0F), CultureInfo.InvariantCulture);
                 }
             }
         }
@@ -1564,7 +1564,7 @@ namespace Pritatro.FleetManagement.Utils
                 }
                 totalChargeCount += (int)this.BatteryData.AddedHistogram[0];
 
-                this.BatteryData.TotalChargeCycles = (int)totalChargeCount;
+                this.BatteryData.TotalChargeCycles = totalChargeCount;
             }
             
         }
@@ -1751,7 +1751,7 @@ namespace Pritatro.FleetManagement.Utils
             }
             else
             {
-                int btNFPAFlagData = bytes.GetByte(nfpaInformationBlockStartPos + 1); ;
+                int btNFPAFlagData = bytes.GetByte(nfpaInformationBlockStartPos + 1);
                 int btNFPACountData = bytes.GetByte(nfpaInformationBlockStartPos + 2);
 
                 // Bit 7 is the continuous flag and bit 6 the cumulative flag. The low 6 bits and

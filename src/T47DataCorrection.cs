@@ -314,9 +314,8 @@ namespace Pritatro.FleetManagement.Utils
         #region Correct battery errors
         private void FixOverwrittenBlocks(ushort[] VectorTable)
         {
-            string[] pTab = {"HNN4002A", "HNN9029A", "HNN9032B", "HNN9034B", "NNTN4436B", "NNTN4437B", "NNTN6263A", "NNTN7033A", "NNTN7035A", "NNTN7036A", "NTN9857C", "PMNN4049A", "PMNN4069A", ""};
+            string[] kitNumbers = {"HNN4002A", "HNN9029A", "HNN9032B", "HNN9034B", "NNTN4436B", "NNTN4437B", "NNTN6263A", "NNTN7033A", "NNTN7035A", "NNTN7036A", "NTN9857C", "PMNN4049A", "PMNN4069A", ""};
 
-            string[] a = pTab;
             int h;
             h = 509;
             // The block at 509 gets length byte 8, then bytes 579 and 578 in swapped order.
@@ -403,10 +402,8 @@ namespace Pritatro.FleetManagement.Utils
                 {
                     if (T47Class.BatteryBytes.GetByte(i + 1) == 0)
                     {
-                        foreach (string k in a)
+                        foreach (string k in kitNumbers)
                         {
-                            s = k;
-
                             byte[] s1 = new byte[j + 2];
                             s1[0] = Convert.ToByte(0x22);
 
@@ -634,7 +631,7 @@ namespace Pritatro.FleetManagement.Utils
             else
                 return false;
             //3 correct SDL block
-            t47.BatteryBytes.SetInt32(570, (Int32)(0x0000));
+            t47.BatteryBytes.SetInt32(570, 0);
             T47Class.AddT47EventArgs(BATTERY_MEMORY_DEVICE.DS2438, 48, 568, 8);
 
             //4 correct BL_ADDRESS[BLOCK1_SPECIAL_FUNCTION]
@@ -894,7 +891,7 @@ namespace Pritatro.FleetManagement.Utils
         public void performBatteryCalculations(BatteryRow batteryRow)
         {
             //Fill the DateOfReading
-            batteryRow.DateOfRead = ((DateTime)DateTime.Now).ToLocalTime().ToString();
+            batteryRow.DateOfRead = DateTime.Now.ToLocalTime().ToString();
             //First: Calculate the age in days of the battery
             if (!Utils.IsDateTimeEqualInitialValue(DateTime.Parse(batteryRow.DateOfManufacture)))
             {
